@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Text;
-using Reason.rsFrame;
 
 namespace Reason.rsFrame.Example
 {
