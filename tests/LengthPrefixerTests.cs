@@ -78,7 +78,7 @@ namespace Reason.rsFrame.Tests
 		[Theory]
 		// Past maxSize.
 		[InlineData("0B", 10, true)]
-		// ulong.MaxValue as Write encodes it: past int.MaxValue.
+		// ulong.MaxValue as Varint encodes it: past int.MaxValue.
 		[InlineData("FFFFFFFFFFFFFFFFFF01", ulong.MaxValue, true)]
 		// 2^64, past 64 bits.
 		[InlineData("80808080808080808002", ulong.MaxValue, false)]
